@@ -407,7 +407,7 @@ namespace DeviceInterfaces.RfidReader
                 }
 
                 // Issue reboot-command
-                await bootLoaderCommandInterface.HandleRequestAsync(new RebootRequest()).ConfigureAwait(false);
+                await bootLoaderCommandInterface.HandleRequestAsync(new Requests.BootLoader.RebootRequest()).ConfigureAwait(false);
 
                 // Reset everything
                 return new UpdateResult(true, UpdateResultError.None);

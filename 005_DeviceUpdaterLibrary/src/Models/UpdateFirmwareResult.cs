@@ -7,7 +7,7 @@ namespace DeviceUpdaterLibrary.Models
     /// </summary>
     public class UpdateFirmwareResult
     {
-        public UpdateFirmwareResult(bool success, Defines.UpdaterError errorState, bool canRestart, string logMessage = null, object internalErrorState = null, string driveLetter = null)
+        public UpdateFirmwareResult(bool success, Defines.UpdaterError errorState, bool canRestart = true, string logMessage = null, object internalErrorState = null, string driveLetter = null)
         {
             Success = success;
             ErrorState = errorState;

@@ -151,14 +151,14 @@ namespace DeviceUpdaterLibrary.Services.Updater
                     return new UpdateFirmwareResult(true, Defines.UpdaterError.None, false, logMessage);
                 }
 
-                // Named arguments are used here so that the reader error is attached as the cause.
-                // The failure is flagged as not caused by the reader.
+                // Named arguments are used here so that the reader error is attached as the internal
+                // error state; the update cannot simply be restarted.
                 return new UpdateFirmwareResult(
                     false,
                     Defines.UpdaterError.InternalDeviceUpdateRoutineFailed,
-                    causedByReader: false,
+                    canRestart: false,
                     logMessage,
-                    cause: updateResult.Error);
+                    internalErrorState: updateResult.Error);
             }
             finally
             {
