@@ -1,6 +1,6 @@
 using DeviceUpdater.Interfaces;
 using DeviceUpdater.Services;
-using Defines;
+using static Defines;
 
 namespace DeviceUpdater.Factories
 {

@@ -1,6 +1,6 @@
 using DeviceInterfaces.RfidReader;
 using DeviceUpdaterLibrary.Interfaces;
-using Defines;
+using static Defines;
 
 namespace DeviceUpdater.Factories
 {

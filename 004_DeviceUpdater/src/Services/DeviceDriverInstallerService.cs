@@ -142,7 +142,7 @@ namespace DeviceUpdater.Services
                         return new InstallDeviceDriverResult(false, DeviceDriverInstallError.ParseError);
                     }
 
-                    if (!IOService.GetTemporaryDirectory(out temporaryDirectory, out _))
+                    if (!IOService.GetTemporaryDirectory(out temporaryDirectory, out string _))
                     {
                         return new InstallDeviceDriverResult(false, DeviceDriverInstallError.CreateTemporaryDirectoryFailed);
                     }

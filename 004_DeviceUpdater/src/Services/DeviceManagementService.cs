@@ -529,7 +529,7 @@ namespace DeviceUpdater.Services
             // reader names, compared case-insensitively.
             if (requestResult?.Success == true && !string.IsNullOrEmpty(requestResult.Name))
             {
-                foreach (var reader in Defines.ValidReaderNames)
+                foreach (var reader in global::Defines.ValidReaderNames)
                 {
                     if (requestResult.Name.IndexOf(reader, StringComparison.InvariantCultureIgnoreCase) != -1)
                     {

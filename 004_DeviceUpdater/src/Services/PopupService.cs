@@ -45,9 +45,9 @@ namespace DeviceUpdater.Services
 
             if (showDialog)
             {
-                Mediator.NotifyColleagues(MEDIATOR_POPUP_DISPLAYED);
+                Mediator.NotifyColleagues(MEDIATOR_POPUP_DISPLAYED, null);
                 window.ShowDialog();
-                Mediator.NotifyColleagues(MEDIATOR_POPUP_CLOSED);
+                Mediator.NotifyColleagues(MEDIATOR_POPUP_CLOSED, null);
             }
             else
             {

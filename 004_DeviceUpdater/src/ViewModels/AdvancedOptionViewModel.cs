@@ -4,7 +4,7 @@ namespace DeviceUpdater.ViewModels
 
     using System.Collections.ObjectModel;
     using CoreResources.MVVM;
-    using Defines;
+    using static Defines;
     using Factories;
 
     #endregion

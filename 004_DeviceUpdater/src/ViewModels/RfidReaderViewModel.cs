@@ -21,7 +21,7 @@ using DeviceUpdater.Interfaces;
 using DeviceUpdater.Models;
 using DeviceUpdater.Resources.Localization;
 using DeviceUpdater.Services;
-using DeviceUpdaterLibrary.Defines;
+using static DeviceUpdaterLibrary.Defines;
 using DeviceUpdaterLibrary.Interfaces;
 using DeviceUpdaterLibrary.Models;
 
@@ -32,12 +32,12 @@ namespace DeviceUpdater.ViewModels
         private bool isDisposed;
 
         /// <summary>
-        /// UpdaterError.Ok maps to an empty string, so a successful result shows no error message.
+        /// UpdaterError.None maps to an empty string, so a successful result shows no error message.
         /// </summary>
         private static readonly Dictionary<UpdaterError, string> HumanReadableUpdaterErrors = new Dictionary<UpdaterError, string>
         {
-            { UpdaterError.Ok, string.Empty },
-            { UpdaterError.IsBusy, StringResources.UpdaterErrorIsBusy },
+            { UpdaterError.None, string.Empty },
+            { UpdaterError.UpdaterIsBusy, StringResources.UpdaterErrorIsBusy },
             { UpdaterError.NotSpecified, StringResources.UpdaterErrorNotSpecified },
             { UpdaterError.DownloadFailed, StringResources.UpdaterErrorDownloadFailed },
             { UpdaterError.FolderNotCreated, StringResources.UpdaterErrorFolderNotCreated },
@@ -298,7 +298,7 @@ namespace DeviceUpdater.ViewModels
                 HasUpdateProgress = true,
                 IsUpdating = true,
                 UpdateProgress = 1.0,
-                UpdaterState = RfidReaderUpdaterState.Downloading
+                UpdaterState = RfidReaderUpdaterState.Updating
             };
         }
 
@@ -820,7 +820,7 @@ namespace DeviceUpdater.ViewModels
             // was already written.
             if (dialog.RebootNow)
             {
-                var rebootRequestSuccess = RfidReaderInterface.HandleATRequestAsync(new RebootRequest(1000), out var rebootTask);
+                var rebootRequestSuccess = RfidReaderInterface.HandleATRequestAsync(new DeviceInterfaces.RfidReader.Requests.AT.RebootRequest(1000), out var rebootTask);
                 result = rebootRequestSuccess && (await rebootTask).Success;
 
                 if (result)
@@ -885,7 +885,7 @@ namespace DeviceUpdater.ViewModels
 
             // The reboot applies the new interface. After it, the port is ignored for ten seconds
             // and the interface is removed, so the device is detected afresh.
-            var rebootRequestSuccess = RfidReaderInterface.HandleATRequestAsync(new RebootRequest(1000), out var task);
+            var rebootRequestSuccess = RfidReaderInterface.HandleATRequestAsync(new DeviceInterfaces.RfidReader.Requests.AT.RebootRequest(1000), out var task);
             var result = rebootRequestSuccess && (await task).Success;
 
             if (result)
