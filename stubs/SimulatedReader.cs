@@ -168,8 +168,8 @@ namespace Stubs
             }
             else if (Regex.IsMatch(command, @"^ATZ\d+$"))
             {
-                SendLines("OK");
                 Reboots++;
+                SendLines("OK");
             }
             else if ((match = Regex.Match(command, @"^AT\+flash-update!(\d+)$")).Success)
             {

@@ -398,7 +398,7 @@ namespace DeviceInterfaces.RfidReader
                     page += 256;
 
                     // Report progress
-                    var currentProgress = page / (firmware.Length / 100);
+                    var currentProgress = page * 100 / firmware.Length;
                     if (currentProgress != pageProgress)
                     {
                         progress?.ReportProgress(currentProgress);

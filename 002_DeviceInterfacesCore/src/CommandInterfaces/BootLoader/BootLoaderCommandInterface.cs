@@ -110,6 +110,9 @@ namespace DeviceInterfaces.Core.CommandInterfaces.BootLoader
                 BootLoaderRequest request = null;
                 try
                 {
+                    // Cancel can resume this loop on the thread that is still inside Dispose,
+                    // before Dispose sets the event, so a cancelled loop must not wait again.
+                    cancelationToken.ThrowIfCancellationRequested();
                     waitHandle.WaitOne();
                     // Reset right after waking, so a Set from a later enqueue is not lost.
                     waitHandle.Reset();
