@@ -22,7 +22,7 @@ namespace Stubs
         private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
         private readonly Dictionary<string, List<FirmwareRequestData>> firmwareLists = new Dictionary<string, List<FirmwareRequestData>>();
-        private readonly Dictionary<string, string> drivers = new Dictionary<string, string>();
+        private readonly Dictionary<string, object> drivers = new Dictionary<string, object>();
         private readonly List<NameValueCollection> reports = new List<NameValueCollection>();
 
         public VendorWebService()
@@ -83,8 +83,8 @@ namespace Stubs
 
         public void AddDriver(string key, string vendorId, string productId, string fileName, byte[] package)
         {
-            AddFile(fileName, package);
-            lock (drivers) drivers[key + "|" + vendorId + "|" + productId] = fileName;
+            var answer = new { DownLoadLink = AddFile(fileName, package), DriverHash = Md5(package) };
+            lock (drivers) drivers[key + "|" + vendorId + "|" + productId] = answer;
         }
 
         public void Dispose() => listener.Close();
@@ -151,13 +151,10 @@ namespace Stubs
                     response.StatusCode = 403;
                     return;
                 }
-                string fileName;
+                object answer;
                 lock (drivers)
-                    drivers.TryGetValue(query["auth"] + "|" + query["vid"] + "|" + query["pid"], out fileName);
-                byte[] package = null;
-                if (fileName != null)
-                    lock (files) files.TryGetValue(fileName, out package);
-                body = Json(fileName == null ? new object() : new { DownLoadLink = Url + "files/" + fileName, DriverHash = Md5(package) });
+                    drivers.TryGetValue(query["auth"] + "|" + query["vid"] + "|" + query["pid"], out answer);
+                body = Json(answer ?? new object());
             }
             else if (path == "/SoftwareUpdate.php")
             {
