@@ -66,7 +66,9 @@ namespace DeviceInterfaces.Core.CommandInterfaces.BootLoader
         {
             Result = result;
 
-            TaskCompletionSource = new TaskCompletionSource<T>();
+            // A reply completes the request on the thread that delivers the device's data; the
+            // queue loop waiting on it must not go on (and block in its wait) on that thread.
+            TaskCompletionSource = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
             Task = TaskCompletionSource.Task;
             Handled = Task;
         }
