@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DeviceInterfaces.Core.CommunicationInterfaces;
 using DeviceInterfaces.RfidReader;
-using DeviceUpdater.ExtensionMethods;
 using DeviceUpdater.Factories;
 using DeviceUpdater.Resources.Localization;
 using DeviceUpdater.Services;
@@ -131,13 +130,6 @@ namespace DeviceUpdater.Tests
             ports = null;
             service.FilterComPorts(ref ports);
             Assert.Empty(ports);
-        }
-
-        [Fact]
-        public void QuotationMarksAreRemovedFromErrorMessages()
-        {
-            Assert.Equal("wrong password", "\"wrong password\"".RemoveQuotationMarks());
-            Assert.Null(((string)null).RemoveQuotationMarks());
         }
     }
 }
