@@ -187,26 +187,18 @@ namespace Stubs
 
         private byte[] Login(byte[] body, ref DbConnection sqlite)
         {
-            var tokens = new TokenWriter();
             var loginUser = LoginField(body, 40);
             if (loginUser != user || LoginField(body, 44, true) != password)
-            {
-                tokens.Error(18456, 14, "Login failed for user '" + loginUser + "'.");
-                tokens.Done(0x02, 0);
-                return tokens.ToArray();
-            }
+                return Failure(18456, 14, "Login failed for user '" + loginUser + "'.");
             var loginDatabase = LoginField(body, 68);
             if (!string.Equals(loginDatabase, database, StringComparison.OrdinalIgnoreCase))
-            {
-                tokens.Error(4060, 11, "Cannot open database \"" + loginDatabase + "\" requested by the login.");
-                tokens.Done(0x02, 0);
-                return tokens.ToArray();
-            }
+                return Failure(4060, 11, "Cannot open database \"" + loginDatabase + "\" requested by the login.");
 
             sqlite = DbProviderFactories.GetFactory("Mono.Data.Sqlite").CreateConnection();
             sqlite.ConnectionString = "Data Source=" + Path.Combine(folder, database + ".sqlite");
             sqlite.Open();
 
+            var tokens = new TokenWriter();
             tokens.EnvChange(1, Encoding.Unicode.GetBytes(database), true);
             tokens.EnvChange(7, Collation, false);
             tokens.EnvChange(4, Encoding.Unicode.GetBytes(PacketSize.ToString()), true);
@@ -255,10 +247,19 @@ namespace Stubs
             }
             catch (DbException e)
             {
-                tokens = new TokenWriter();
-                tokens.Error(102, 15, e.Message);
-                tokens.Done(0x02, 0);
+                return Failure(102, 15, e.Message);
             }
+            return tokens.ToArray();
+        }
+
+        /// <summary>
+        /// An error and a DONE that carries the error flag.
+        /// </summary>
+        private static byte[] Failure(int number, byte severity, string message)
+        {
+            var tokens = new TokenWriter();
+            tokens.Error(number, severity, message);
+            tokens.Done(0x02, 0);
             return tokens.ToArray();
         }
 

@@ -112,13 +112,15 @@ int GetLastError(void) { return errno; }
 
 void HidD_GetHidGuid(GUID *guid) { *guid = hid_guid; }
 
-static int is_reader_handle(intptr_t handle)
+static int is_open_handle(intptr_t handle)
 {
     for (int i = 0; i < MAX_HANDLES; i++)
         if (handles[i] == handle && handle > 0)
-            return present;
+            return 1;
     return 0;
 }
+
+static int is_reader_handle(intptr_t handle) { return present && is_open_handle(handle); }
 
 static uint32_t unlock_answer(uint32_t value)
 {
@@ -195,11 +197,7 @@ int HidD_SetFeature(intptr_t handle, uint8_t *report, int32_t length)
 
 int HidD_GetFeature(intptr_t handle, uint8_t *report, int32_t length)
 {
-    int known = 0;
-    for (int i = 0; i < MAX_HANDLES; i++)
-        if (handles[i] == handle && handle > 0)
-            known = 1;
-    if (!known || length < 9)
+    if (!is_open_handle(handle) || length < 9)
         return 0;
     memcpy(report, reply, 9);
     report[0] = 0;
