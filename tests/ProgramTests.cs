@@ -48,7 +48,7 @@ namespace DeviceUpdater.Tests
 
             Assert.Equal(StringResources.ReaderTypeSmdModule, ReaderTypeService.GetReaderTypeName(RfidReaderType.SmdHfModule2));
             Assert.Equal(StringResources.ReaderTypeDesktopReader, ReaderTypeService.GetReaderTypeName(RfidReaderType._ST25R3916));
-            Assert.Equal(HumanReadableRfidReaderTypes[(byte)RfidReaderType.Undefined], ReaderTypeService.GetReaderTypeName((RfidReaderType)0xFE));
+            Assert.Equal(HumanReadableRfidReaderTypes[(byte)RfidReaderType.Undefined], ReaderTypeService.GetReaderTypeName((RfidReaderType)0xFD));
             Assert.Equal(HumanReadableRfidReaderTypes[(byte)RfidReaderType.Undefined], ReaderTypeService.GetReaderTypeName(null));
         }
 
@@ -81,7 +81,8 @@ namespace DeviceUpdater.Tests
                 Assert.Equal("BTR-Firmware", global.GetFirmwareManagementService(RfidReaderType.Bluetooth, oem).DeviceClass);
                 Assert.Equal("BTR-Firmware", global.GetFirmwareManagementService(RfidReaderType.BluetoothCableProgrammer, oem).DeviceClass);
                 Assert.Equal("SMD-Module-Firmware", global.GetFirmwareManagementService(RfidReaderType.SmdHfModule2, oem).DeviceClass);
-                Assert.Equal("Reader-Firmware", global.GetFirmwareManagementService((RfidReaderType)0xFE, oem).DeviceClass);
+                Assert.Equal("SMD-Module-Firmware", global.GetFirmwareManagementService((RfidReaderType)0xFE, oem).DeviceClass);
+                Assert.Equal("Reader-Firmware", global.GetFirmwareManagementService((RfidReaderType)0xFD, oem).DeviceClass);
             }
             Assert.Equal(OemConverterService.GetCustomerIDFromOem(Oem.Syletra), global.GetFirmwareManagementService(RfidReaderType.SmdHfModule, Oem.Syletra).CustomerID);
             Assert.Equal(OemConverterService.GetCustomerIDFromOem(Oem.Galnerel), global.GetFirmwareManagementService(RfidReaderType.Default, Oem.Galnerel).CustomerID);
@@ -94,7 +95,8 @@ namespace DeviceUpdater.Tests
             {
                 Assert.IsType<BtrUpdaterService>(RfidReaderUpdaterServiceFactory.CreateUpdaterService(reader, RfidReaderType.BluetoothCableProgrammer));
                 Assert.IsType<SmdModuleUpdaterService>(RfidReaderUpdaterServiceFactory.CreateUpdaterService(reader, RfidReaderType.SmdHfModule));
-                Assert.IsType<ReaderUpdaterService>(RfidReaderUpdaterServiceFactory.CreateUpdaterService(reader, (RfidReaderType)0xFE));
+                Assert.IsType<SmdModuleUpdaterService>(RfidReaderUpdaterServiceFactory.CreateUpdaterService(reader, (RfidReaderType)0xFE));
+                Assert.IsType<ReaderUpdaterService>(RfidReaderUpdaterServiceFactory.CreateUpdaterService(reader, (RfidReaderType)0xFD));
                 Assert.Null(RfidReaderUpdaterServiceFactory.CreateUpdaterService(reader, null));
                 Assert.Null(RfidReaderUpdaterServiceFactory.CreateUpdaterService(null, RfidReaderType.Default));
             }

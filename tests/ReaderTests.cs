@@ -13,6 +13,7 @@ using DeviceInterfaces.RfidReader.CommandInterfaces;
 using DeviceInterfaces.RfidReader.Requests.AT;
 using DeviceInterfaces.RfidReader.Requests.BootLoader;
 using DeviceInterfaces.RfidReader.Update;
+using DeviceUpdater.Factories;
 using DeviceUpdater.Services;
 using DeviceUpdaterLibrary.Interfaces;
 using DeviceUpdaterLibrary.Models;
@@ -49,10 +50,10 @@ namespace DeviceUpdater.Tests
         internal static FirmwareInformation Firmware(string version = "1.30") =>
             new FirmwareInformation(new FirmwareRequestData { Version = version, FirmwareFilename = "fw.zip" });
 
-        private static List<double> RecordProgress(CoreResources.MVVM.BindableBase updater)
+        private static List<double> RecordProgress(IRfidReaderUpdaterService updater)
         {
             var progress = new List<double>();
-            updater.PropertyChanged += (s, e) => { if (e.PropertyName == "UpdateProgress") lock (progress) progress.Add(((IRfidReaderUpdaterService)updater).UpdateProgress); };
+            ((CoreResources.MVVM.BindableBase)updater).PropertyChanged += (s, e) => { if (e.PropertyName == "UpdateProgress") lock (progress) progress.Add(updater.UpdateProgress); };
             return progress;
         }
 
@@ -183,7 +184,8 @@ namespace DeviceUpdater.Tests
                     var simulated = new SimulatedReader(name: "GALNEREL GmbH SMD HF Module", isSmdModule: true, inBootLoader: inBootLoader);
                     using (var reader = new RfidReaderInterface(simulated, 2500, 500))
                     {
-                        var updater = new SmdModuleUpdaterService(reader);
+                        // The program forces the code 0xFE for a reader found in its boot loader.
+                        var updater = RfidReaderUpdaterServiceFactory.CreateUpdaterService(reader, inBootLoader ? (RfidReaderType)0xFE : RfidReaderType.SmdHfModule);
                         var progress = RecordProgress(updater);
 
                         var result = await updater.UpdateFirmwareAsync(Firmware(), package, !inBootLoader);

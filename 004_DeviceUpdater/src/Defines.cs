@@ -17,7 +17,7 @@ public static class Defines
         Bluetooth = 0x10,
         BluetoothCableProgrammer = 0x11,
         SmdHfModule = 0x20,
-        SmdHfModule2 = 0x21,
+        SmdHfModule2 = 0xFE,
         _ST25R3916 = 0xA1,
         Undefined = 0xFF
     }
