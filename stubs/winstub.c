@@ -283,10 +283,9 @@ int SetupDiCallClassInstaller(uint32_t function, void *set, SP_DEVINFO_DATA *dat
 
 /* ---- setupapi: driver store ---- */
 
-static int inf_path(char *out, size_t size, const char *name)
+static void inf_path(char *out, size_t size, const char *name)
 {
     snprintf(out, size, "%s/inf/%s", windows_directory(), name);
-    return 1;
 }
 
 static long read_file(const char *path, char **content)
@@ -307,11 +306,12 @@ int SetupCopyOEMInf(const char *source, const char *media, int media_type, int s
 {
     char *content, *other, path[1024], dir[1024];
     long length = read_file(source, &content);
-    if (length < 0 || !inf_path(dir, sizeof dir, ""))
+    if (length < 0)
     {
         errno = 2;
         return 0;
     }
+    inf_path(dir, sizeof dir, "");
     mkdir(windows_directory(), 0755);
     mkdir(dir, 0755);
 
@@ -349,7 +349,8 @@ int SetupCopyOEMInf(const char *source, const char *media, int media_type, int s
 int SetupUninstallOEMInf(const char *name, uint32_t flags, void *reserved)
 {
     char path[1024];
-    if (strncasecmp(name, "oem", 3) != 0 || strchr(name, '/') != NULL || !inf_path(path, sizeof path, name) || unlink(path) != 0)
+    inf_path(path, sizeof path, name);
+    if (strncasecmp(name, "oem", 3) != 0 || strchr(name, '/') != NULL || unlink(path) != 0)
     {
         errno = 2;
         return 0;
