@@ -82,6 +82,48 @@ namespace DeviceUpdater.Tests
         }
 
         [Fact]
+        public void ContinuousSearchOutlivesAFailedRoundAndRunsAgainAfterAStop()
+        {
+            var service = DeviceManagementService.Instance;
+            var added = new AutoResetEvent(false);
+            var removed = new AutoResetEvent(false);
+            var failOnce = true;
+            EventHandler<HidReaderInterfaceManagementEvent> onAdded = (s, e) =>
+            {
+                added.Set();
+                if (!failOnce)
+                    return;
+                failOnce = false;
+                throw new InvalidOperationException("the first round fails");
+            };
+            EventHandler<HidReaderInterfaceManagementEvent> onRemoved = (s, e) => removed.Set();
+            service.HidReaderInterfaceAdded += onAdded;
+            service.HidReaderInterfaceRemoved += onRemoved;
+            try
+            {
+                service.StartContinuousSearchForDevices();
+                Assert.True(added.WaitOne(10000));
+                WindowsDeviceLayer.Unplug();
+                Assert.True(removed.WaitOne(10000));
+
+                service.StopContinuousSearchForDevicesAsync();
+                Thread.Sleep(1500);
+                service.StartContinuousSearchForDevices();
+                WindowsDeviceLayer.PlugIn(4711, 2, 5, false);
+                Assert.True(added.WaitOne(10000));
+                WindowsDeviceLayer.Unplug();
+                Assert.True(removed.WaitOne(10000));
+            }
+            finally
+            {
+                service.StopContinuousSearchForDevicesAsync();
+                Thread.Sleep(1500);
+                service.HidReaderInterfaceAdded -= onAdded;
+                service.HidReaderInterfaceRemoved -= onRemoved;
+            }
+        }
+
+        [Fact]
         public void HidReaderDataFillsItsViewAsTheProgramShowsIt()
         {
             var reader = Reader();

@@ -38,10 +38,10 @@ namespace DeviceUpdater.Services
         #region Fields
 
         /// <summary>
-        /// One source for the service lifetime; after StopContinuousSearchForDevicesAsync cancels
-        /// it, later searches using this token are cancelled at once.
+        /// Cancelled by StopContinuousSearchForDevicesAsync, which then replaces it, so later
+        /// searches get a working token.
         /// </summary>
-        private readonly CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
+        private CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
 
         private readonly Dictionary<string, RfidReaderInterface> rfidReaderInterfaces = new Dictionary<string, RfidReaderInterface>();
 
@@ -210,11 +210,10 @@ namespace DeviceUpdater.Services
 
             try
             {
-                // Cancels the shared token, so StartContinuousSearchForDevices cannot restart the
-                // loops with a working token afterwards.
                 this.cancellationTokenSource.Cancel();
                 await Task.WhenAll(this.continuousCdcSearchTask, this.continuousHidSearchTask);
 
+                this.cancellationTokenSource = new CancellationTokenSource();
                 this.continuousCdcSearchTask = null;
                 this.continuousHidSearchTask = null;
                 this.isContinuousSearchEnabled = false;
@@ -310,9 +309,15 @@ namespace DeviceUpdater.Services
                 while (true)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    // Unlike the serial loop, an exception other than cancellation ends this loop
-                    // and faults the task awaited by the stop method.
-                    await this.SearchForHidReadersAsync();
+                    try
+                    {
+                        await this.SearchForHidReadersAsync();
+                    }
+                    catch
+                    {
+                        // ignored; the next round scans again
+                    }
+
                     await Task.Delay(1000, cancellationToken);
                 }
             }
@@ -618,6 +623,13 @@ namespace DeviceUpdater.Services
                 // filled in.
                 hidReaderInterface.GetSerial();
                 hidReaderInterface.GetFWVersion();
+
+                // A manual and a continuous search can both find the same new reader during the
+                // wait above; only the first one adds it.
+                if (this.hidReaderInterfaces.ContainsKey(hidReaderInterface.DevicePath))
+                {
+                    continue;
+                }
 
                 this.hidReaderInterfaces.Add(hidReaderInterface.DevicePath, hidReaderInterface);
 

@@ -14,18 +14,18 @@ namespace DeviceUpdater.Services
 
         private static GlobalFirmwareManagementService instance;
 
-        private readonly FirmwareManagementService defaultFirmwareManagementServiceGalnerel = new FirmwareManagementService("http://download.vendor.example/firmware.php",
+        private readonly FirmwareManagementService defaultFirmwareManagementServiceGalnerel = new FirmwareManagementService("https://download.vendor.example/firmware.php",
             "YOUR_WEBSERVICE_AUTHENTICATION_1", "YOUR_WEBSERVICE_ENCRYPTION_KEY", "Reader-Firmware");
-        private readonly FirmwareManagementService bluetoothFirmwareManagementServiceGalnerel = new FirmwareManagementService("http://download.vendor.example/firmware.php",
+        private readonly FirmwareManagementService bluetoothFirmwareManagementServiceGalnerel = new FirmwareManagementService("https://download.vendor.example/firmware.php",
             "YOUR_WEBSERVICE_AUTHENTICATION_1", "YOUR_WEBSERVICE_ENCRYPTION_KEY", "BTR-Firmware");
-        private readonly FirmwareManagementService smdModuleFirmwareManagementServiceGalnerel = new FirmwareManagementService("http://download.vendor.example/firmware.php",
+        private readonly FirmwareManagementService smdModuleFirmwareManagementServiceGalnerel = new FirmwareManagementService("https://download.vendor.example/firmware.php",
             "YOUR_WEBSERVICE_AUTHENTICATION_1", "YOUR_WEBSERVICE_ENCRYPTION_KEY", "SMD-Module-Firmware");
 
-        private readonly FirmwareManagementService defaultFirmwareManagementServiceSyletra = new FirmwareManagementService("http://download.vendor.example/firmware.php",
+        private readonly FirmwareManagementService defaultFirmwareManagementServiceSyletra = new FirmwareManagementService("https://download.vendor.example/firmware.php",
             "YOUR_WEBSERVICE_AUTHENTICATION_2", "YOUR_WEBSERVICE_ENCRYPTION_KEY", "Reader-Firmware");
-        private readonly FirmwareManagementService bluetoothFirmwareManagementServiceSyletra = new FirmwareManagementService("http://download.vendor.example/firmware.php",
+        private readonly FirmwareManagementService bluetoothFirmwareManagementServiceSyletra = new FirmwareManagementService("https://download.vendor.example/firmware.php",
             "YOUR_WEBSERVICE_AUTHENTICATION_2", "YOUR_WEBSERVICE_ENCRYPTION_KEY", "BTR-Firmware");
-        private readonly FirmwareManagementService smdModuleFirmwareManagementServiceSyletra = new FirmwareManagementService("http://download.vendor.example/firmware.php",
+        private readonly FirmwareManagementService smdModuleFirmwareManagementServiceSyletra = new FirmwareManagementService("https://download.vendor.example/firmware.php",
             "YOUR_WEBSERVICE_AUTHENTICATION_2", "YOUR_WEBSERVICE_ENCRYPTION_KEY", "SMD-Module-Firmware");
 
         private bool isRefreshingList;

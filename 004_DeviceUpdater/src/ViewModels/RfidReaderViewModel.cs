@@ -853,8 +853,8 @@ namespace DeviceUpdater.ViewModels
             {
                 LogService.Instance.AddMessage(StringResources.RegisterGetFailed, SerialNumber);
                 // On a failed read, getTask.Result is used for the error text; if the request
-                // could not be queued at all, getTask may not be set.
-                PopupService.ShowCustomPopup(StringResources.ChangeDeviceInterfaceWindowTitle, new ChangeDeviceInterfaceResultViewModel(false, getTask.Result.ErrorMessage.RemoveQuotationMarks()));
+                // could not be queued at all, getTask is null and no text is shown.
+                PopupService.ShowCustomPopup(StringResources.ChangeDeviceInterfaceWindowTitle, new ChangeDeviceInterfaceResultViewModel(false, getTask?.Result.ErrorMessage.RemoveQuotationMarks()));
 
                 return false;
             }
@@ -876,7 +876,7 @@ namespace DeviceUpdater.ViewModels
             if (!setResult)
             {
                 LogService.Instance.AddMessage(StringResources.RegisterSetFailed, SerialNumber);
-                PopupService.ShowCustomPopup(StringResources.ChangeDeviceInterfaceWindowTitle, new ChangeDeviceInterfaceResultViewModel(false, setTask.Result.ErrorMessage.RemoveQuotationMarks()));
+                PopupService.ShowCustomPopup(StringResources.ChangeDeviceInterfaceWindowTitle, new ChangeDeviceInterfaceResultViewModel(false, setTask?.Result.ErrorMessage.RemoveQuotationMarks()));
 
                 return false;
             }

@@ -24,7 +24,7 @@ namespace DeviceUpdater.ViewModels
                 SoftwareUpdateService softwareUpdateService = new SoftwareUpdateService();
                 // Any exception, including a failed request, lands in the empty catch, so a failed
                 // version check never reaches the user.
-                SoftwareUpdateCheckResult result = await softwareUpdateService.CheckForSoftwareUpdate(@"http://download.vendor.example/SoftwareUpdate.php");
+                SoftwareUpdateCheckResult result = await softwareUpdateService.CheckForSoftwareUpdate(@"https://download.vendor.example/SoftwareUpdate.php");
                 if (!result.Success)
                 {
                     return;
