@@ -66,6 +66,11 @@ namespace Stubs
         public bool InBootLoader { get; private set; }
 
         /// <summary>
+        /// The largest piece in which an answer arrives, as a serial port may split it.
+        /// </summary>
+        public int PieceSize { get; set; } = int.MaxValue;
+
+        /// <summary>
         /// The firmware of the last complete dMON upload.
         /// </summary>
         public byte[] ReceivedFirmware { get; private set; }
@@ -126,7 +131,11 @@ namespace Stubs
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsOpen)));
         }
 
-        private void Send(params byte[] data) => outgoing.Add(data);
+        private void Send(params byte[] data)
+        {
+            for (var offset = 0; offset < data.Length; offset += PieceSize)
+                outgoing.Add(data.Skip(offset).Take(PieceSize).ToArray());
+        }
 
         private void SendLines(params string[] lines) => Send(Encoding.ASCII.GetBytes(string.Concat(lines.Select(l => l + "\r\n"))));
 

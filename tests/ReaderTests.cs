@@ -81,6 +81,26 @@ namespace DeviceUpdater.Tests
         }
 
         [Fact]
+        public async Task BootLoaderRequestsQueuedTogetherAreAnsweredInTurnAndRepliesInPiecesReadWhole()
+        {
+            using (var reader = new SimulatedReader(isSmdModule: true, inBootLoader: true))
+            using (var bootLoader = new BootLoaderCommandInterface(reader, 1000))
+            {
+                var unlocks = Task.WhenAll(Enumerable.Range(0, 3).Select(i => bootLoader.HandleRequestAsync(new UnlockBootLoaderRequest())));
+                Assert.Same(unlocks, await Task.WhenAny(unlocks, Task.Delay(5000)));
+                Assert.All(unlocks.Result, result => Assert.True(result.Success));
+
+                // The data looks like a header (start bytes four apart) but its check byte is not id XOR length.
+                var page = new byte[] { 0x55, 0x04, 0x01, 0x00, 0x55, 0x00, 0x00, 0x00 };
+                Assert.True((await bootLoader.HandleRequestAsync(new WriteFlashMemoryRequest(page, 0, 8, 0))).Success);
+                reader.PieceSize = 11;
+                var read = await bootLoader.HandleRequestAsync(new ReadFlashMemoryRequest(0, 8));
+                Assert.True(read.Success, read.Error.ToString());
+                Assert.Equal(page, read.Buffer);
+            }
+        }
+
+        [Fact]
         public async Task ReaderDataIsReadAsTheReaderViewShowsIt()
         {
             var simulated = new SimulatedReader();

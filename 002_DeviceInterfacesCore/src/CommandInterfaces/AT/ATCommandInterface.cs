@@ -177,6 +177,18 @@ namespace DeviceInterfaces.Core.CommandInterfaces.AT
 
                     return;
                 }
+                catch (Exception)
+                {
+                    // A failed write fails the request in flight; the loop wakes again for the
+                    // requests still queued.
+                    request?.WrapUp(false, RequestResult.RequestError.IOError);
+                    lock (currentRequestLock)
+                    {
+                        currentRequest = null;
+                    }
+
+                    waitHandle.Set();
+                }
             }
         }
 

@@ -100,8 +100,8 @@ namespace DeviceInterfaces.Core.CommandInterfaces.BootLoader
         }
 
         /// <summary>
-        /// Takes only one request per wake-up; a request enqueued before the event was reset waits
-        /// for the next Set.
+        /// Takes one request per wake-up; the event is reset only once the queue is empty, so every
+        /// queued request is taken in turn.
         /// </summary>
         private async void HandleRequestQueueAsync(CancellationToken cancelationToken)
         {
@@ -114,8 +114,6 @@ namespace DeviceInterfaces.Core.CommandInterfaces.BootLoader
                     // before Dispose sets the event, so a cancelled loop must not wait again.
                     cancelationToken.ThrowIfCancellationRequested();
                     waitHandle.WaitOne();
-                    // Reset right after waking, so a Set from a later enqueue is not lost.
-                    waitHandle.Reset();
 
                     cancelationToken.ThrowIfCancellationRequested();
 
@@ -124,6 +122,13 @@ namespace DeviceInterfaces.Core.CommandInterfaces.BootLoader
                         if (requestQueue.Count > 0)
                         {
                             request = requestQueue.Dequeue();
+                        }
+
+                        // Reset under the lock that the enqueue and its Set share, so a Set from a
+                        // later enqueue is not lost.
+                        if (requestQueue.Count == 0)
+                        {
+                            waitHandle.Reset();
                         }
                     }
 
@@ -187,6 +192,15 @@ namespace DeviceInterfaces.Core.CommandInterfaces.BootLoader
 
                     return;
                 }
+                catch (Exception)
+                {
+                    // A failed write fails the request in flight; the loop goes on with the next.
+                    request?.WrapUp(false, RequestResult.RequestError.IOError);
+                    lock (currentRequestLock)
+                    {
+                        currentRequest = null;
+                    }
+                }
             }
         }
 
@@ -203,8 +217,9 @@ namespace DeviceInterfaces.Core.CommandInterfaces.BootLoader
             // continue checking the rest of the received data.
             for (var index = 0; index < response.Count - 4; index++)
             {
-                // A header begins and ends with the start/stop byte.
-                if (response[index] == Defines.HeaderStartStop && response[index + 4] == Defines.HeaderStartStop)
+                // A header begins and ends with the start/stop byte and holds id XOR length.
+                if (response[index] == Defines.HeaderStartStop && response[index + 4] == Defines.HeaderStartStop
+                    && response[index + 3] == (byte)(response[index + 1] ^ response[index + 2]))
                 {
                     var payloadLength = response[index + 2];
 
