@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 
 namespace DeviceUpdaterLibrary.Services
 {
@@ -31,6 +32,10 @@ namespace DeviceUpdaterLibrary.Services
                 using (Process process = Process.Start(processStartInfo))
                 {
                     process.WaitForExit();
+                    if (process.ExitCode != 0)
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception)
@@ -82,13 +87,18 @@ namespace DeviceUpdaterLibrary.Services
             {
                 using (Process process = Process.Start(processStartInfo))
                 {
-                    output = process.StandardOutput.ReadToEnd();
-                    errorOutput = process.StandardError.ReadToEnd();
+                    // Both streams are read while the process runs, so neither pipe can fill up and
+                    // stall it, and the wait below keeps its timeout.
+                    Task<string> outputTask = process.StandardOutput.ReadToEndAsync();
+                    Task<string> errorTask = process.StandardError.ReadToEndAsync();
                     process.WaitForExit(waitForProcessExitTime);
                     if (!process.HasExited)
                     {
                         process.Kill();
+                        return false;
                     }
+                    output = outputTask.Result;
+                    errorOutput = errorTask.Result;
                     return process.ExitCode == 0;
                 }
             }
@@ -139,7 +149,7 @@ namespace DeviceUpdaterLibrary.Services
                     string temp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
                     if (Directory.Exists(temp))
                     {
-                        break;
+                        continue;
                     }
                     Directory.CreateDirectory(temp);
                     path = temp;
@@ -168,7 +178,7 @@ namespace DeviceUpdaterLibrary.Services
                     string temp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
                     if (Directory.Exists(temp))
                     {
-                        break;
+                        continue;
                     }
                     Directory.CreateDirectory(temp);
                     path = temp;
