@@ -22,6 +22,7 @@ namespace Stubs
         private const byte FrameStartStop = 0x55;
         private const byte UploadStart = 0x18;
         private const byte UploadEnd = 0x0D;
+        private const byte UploadRestart = 0x00;
 
         /// <summary>
         /// Registers that are written only with their password.
@@ -69,6 +70,11 @@ namespace Stubs
         /// The largest piece in which an answer arrives, as a serial port may split it.
         /// </summary>
         public int PieceSize { get; set; } = int.MaxValue;
+
+        /// <summary>
+        /// Asks for the first firmware packet with a Restart instead of a Start.
+        /// </summary>
+        public bool FirstRequestIsRestart { get; set; }
 
         /// <summary>
         /// The firmware of the last complete dMON upload.
@@ -192,7 +198,7 @@ namespace Stubs
                 }
                 uploadSize = int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
                 upload.Clear();
-                Send(UploadStart);
+                Send(FirstRequestIsRestart ? UploadRestart : UploadStart);
             }
             else
                 SendLines("ERROR=unknown command");

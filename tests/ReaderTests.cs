@@ -185,6 +185,14 @@ namespace DeviceUpdater.Tests
                         Assert.False(updater.IsUpdating);
                     }
                 }
+
+                var restarting = new SimulatedReader { FirstRequestIsRestart = true };
+                using (var reader = new RfidReaderInterface(restarting, 2500))
+                {
+                    var result = await new ReaderUpdaterService(reader).UpdateFirmwareAsync(Firmware(), package, false);
+                    Assert.True(result.Success, result.ErrorState + " " + result.InternalErrorState);
+                    Assert.Equal(image, restarting.ReceivedFirmware);
+                }
             }
             finally
             {

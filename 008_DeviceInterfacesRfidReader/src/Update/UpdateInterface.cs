@@ -297,11 +297,11 @@ namespace DeviceInterfaces.RfidReader.Update
 				}
 				else if(command == (byte)UpdateCommand.Restart)
 				{
-					// A Restart before any Start resends the packet at index -1, without the time
-					// check.
+					// A Restart before any Start asks for the first packet, without the time check.
 					if (currentPacketIndex == -1)
 					{
 						lastReceivedCommandTime = DateTime.Now;
+						currentPacketIndex = 0;
 						SendUpdatePacket(currentPacketIndex);
 					}
 					else if (DateTime.Now > lastReceivedCommandTime.Add(restartCommandWaitTimeout))
