@@ -147,11 +147,7 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
 
         public event EventHandler<DeviceInterfaces.Core.CommunicationInterfaces.DataReceivedEventArgs> DataReceived;
 
-        public event EventHandler<InterfaceFaultedEventArgs> InterfaceFaulted
-        {
-            add { }
-            remove { }
-        }
+        public event EventHandler<InterfaceFaultedEventArgs> InterfaceFaulted;
 
         // Returns list of available COM port names (i.e. "COMx") on the system.
         // Useful for listing available ports to user before opening or identifying an interface.
@@ -190,7 +186,7 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
 
                 return ports.Select(p => {
                     string name = p.GetPropertyValue("DeviceID").ToString();
-                    int availibility = int.Parse(p.GetPropertyValue("Availability").ToString(), System.Globalization.CultureInfo.DefaultThreadCurrentCulture);
+                    int availibility = Convert.ToInt32(p.GetPropertyValue("Availability"), System.Globalization.CultureInfo.DefaultThreadCurrentCulture);
                     string deviceVid = p.GetPropertyValue("PNPDeviceID").ToString();
                     string description = p.GetPropertyValue("Caption").ToString();
                     string localPid = null;
@@ -230,7 +226,7 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
 
                 return ports.Select(p => {
                     string name = p.GetPropertyValue("DeviceID").ToString();
-                    int availibility = int.Parse(p.GetPropertyValue("Availability").ToString(), System.Globalization.CultureInfo.DefaultThreadCurrentCulture);
+                    int availibility = Convert.ToInt32(p.GetPropertyValue("Availability"), System.Globalization.CultureInfo.DefaultThreadCurrentCulture);
                     string deviceVid = p.GetPropertyValue("PNPDeviceID").ToString();
                     string description = p.GetPropertyValue("Caption").ToString();
                     string localPid = null;
@@ -396,7 +392,7 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
                 return;
             }
 
-            await Task
+            var closePortResult = await Task
                 .Run(() => ClosePort(serialPort))
                 .ConfigureAwait(true);
 
@@ -407,7 +403,7 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
                 IsOpen = false;
                 this.serialPort = null;
 
-                tcs?.TrySetResult(new CloseOperationResult(true, null));
+                tcs?.TrySetResult(closePortResult);
                 closePortTaskCompletionSource = null;
             }
         }
@@ -443,7 +439,19 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
                     Debug.WriteLine(ex.Message);
                     Debug.WriteLine(ex.StackTrace);
 #endif
-                    //Port disposed
+                    // A failed read faults the interface, unless the port is being closed.
+                    lock (internalLock)
+                    {
+                        if (closePortTaskCompletionSource != null || this.serialPort != serialPort)
+                        {
+                            //Port disposed
+                            break;
+                        }
+
+                        IsFaulted = true;
+                    }
+
+                    InterfaceFaulted?.Invoke(this, new InterfaceFaultedEventArgs(ex));
                     break;
                 }
             }
@@ -462,7 +470,7 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
 
             try
             {
-                serialPort.Write(data, 0, data.Length);
+                localSerialPort.Write(data, 0, data.Length);
                 return true;
             }
             catch
@@ -568,6 +576,7 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
 
                     this.serialPort = serialPort;
                     IsOpen = true;
+                    IsFaulted = false;
                     Task.Run(() => { ListenAsync(serialPort); }); //reading task
                     return new OpenOperationResult(true, null);
 
