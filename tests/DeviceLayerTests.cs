@@ -155,6 +155,11 @@ namespace DeviceUpdater.Tests
             Assert.Equal(language.RegisterValue, reader.GetConfigRegister(17));
             Assert.Equal(1, WindowsDeviceLayer.Resets());
             Assert.True(WindowsDeviceLayer.ReaderIsHid());
+
+            // A reader that is gone is neither reset nor read.
+            WindowsDeviceLayer.Unplug();
+            Assert.False(reader.ResetDevice());
+            Assert.Equal("00000000", reader.GetSerial());
         }
 
         [Fact]

@@ -68,12 +68,17 @@ namespace NetFramework.HidReader
             byte[] buffer = new byte[9];
             buffer[0] = 0x00;
             buffer[1] = 0x07;
-            HidD_SetFeature(SafeHandle, buffer, buffer.Length);
+            bool success = HidD_SetFeature(SafeHandle, buffer, buffer.Length);
 
             buffer[0] = 0x00;
-            HidD_GetFeature(SafeHandle, buffer, buffer.Length);
+            success &= HidD_GetFeature(SafeHandle, buffer, buffer.Length);
                 
             SafeHandle.Close();
+            // A failed request gives "00000000", the serial of a reader that has none yet.
+            if (!success)
+            {
+                return "00000000";
+            }
             // Bytes 1 to 4 form a little-endian 32-bit unsigned value, padded to at least eight
             // digits. For example, bytes 01 00 00 00 give "00000001".
             return (buffer[1] + 256u * (buffer[2] + 256u * (buffer[3] + 256u * buffer[4]))).ToString("D8");
@@ -132,13 +137,13 @@ namespace NetFramework.HidReader
             buffer[3] = 0x00;
             buffer[4] = 0x00;
             buffer[5] = 0x00;
-            HidD_SetFeature(SafeHandle, buffer, buffer.Length);
+            bool success = HidD_SetFeature(SafeHandle, buffer, buffer.Length);
 
             buffer[0] = 0x00;
-            HidD_GetFeature(SafeHandle, buffer, buffer.Length);
+            success &= HidD_GetFeature(SafeHandle, buffer, buffer.Length);
 
             SafeHandle.Close();
-            return buffer[1] == 0; //buffer[1] = 0x00 if command was succesfull
+            return success && buffer[1] == 0; //buffer[1] = 0x00 if command was succesfull
         }
 
         public bool SetIntoCDCMode()
@@ -175,7 +180,7 @@ namespace NetFramework.HidReader
             success = HidD_SetFeature(SafeHandle, buffer, buffer.Length);
 
             buffer[0] = 0x00;
-            success = HidD_GetFeature(SafeHandle, buffer, buffer.Length);
+            success &= HidD_GetFeature(SafeHandle, buffer, buffer.Length);
 
             // The four bytes after the command byte in the device's reply are read as a
             // little-endian value and XORed with a fixed constant to seed the response. The
@@ -199,14 +204,13 @@ namespace NetFramework.HidReader
             buffer[5] = (byte)((rand & 0xFF000000) >> 24);
 
             
-            success = HidD_SetFeature(SafeHandle, buffer, buffer.Length);
+            success &= HidD_SetFeature(SafeHandle, buffer, buffer.Length);
 
             buffer[0] = 0x00;
-            success = HidD_GetFeature(SafeHandle, buffer, buffer.Length);
+            success &= HidD_GetFeature(SafeHandle, buffer, buffer.Length);
 
             SafeHandle.Close();
-            // Only the result of the last GetFeature reaches the caller. The earlier results are
-            // overwritten.
+            // True only when every feature call succeeded.
             return success;
         }
         public static List<HidReaderInterface> ScanForReader()
@@ -248,7 +252,7 @@ namespace NetFramework.HidReader
                     {
                         Int32 Required = 0;
                         //Get the required size of the buffer dedicated to storing interface information.
-                        Success = SetupDiGetDeviceInterfaceDetail(DeviceInfoSet, ref DeviceInterfaceData, IntPtr.Zero, 0, ref Required, IntPtr.Zero);
+                        SetupDiGetDeviceInterfaceDetail(DeviceInfoSet, ref DeviceInterfaceData, IntPtr.Zero, 0, ref Required, IntPtr.Zero);
 
                         IntPtr DetailDataBuffer = IntPtr.Zero;
                         //Allocate memory for the detail data buffer.
@@ -256,9 +260,7 @@ namespace NetFramework.HidReader
                         
                         //Write the size of the fixed part of the structure to memory pointed to by its pointer.
                         Marshal.WriteInt32(DetailDataBuffer, (IntPtr.Size == 4) ? (4 + Marshal.SystemDefaultCharSize) : 8);
-                        Success = SetupDiGetDeviceInterfaceDetail(DeviceInfoSet, ref DeviceInterfaceData, DetailDataBuffer, Required, ref Required, IntPtr.Zero);
-                        
-                        if(Success)
+                        if(SetupDiGetDeviceInterfaceDetail(DeviceInfoSet, ref DeviceInterfaceData, DetailDataBuffer, Required, ref Required, IntPtr.Zero))
                         {
                             // DevicePath starts right after the 4-byte cbSize field in both
                             // layouts.
