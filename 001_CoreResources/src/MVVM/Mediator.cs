@@ -31,10 +31,9 @@ namespace CoreResources.MVVM
                 // jeżeli istnieją wpisy dla powtarzające się na liście <token> to odrzucaj rejestrację jako zbędną
                 foreach (Action<object> act in actions[token])
                 {
-                    // Method.ToString compares signatures only, so two overloads with the same
-                    // signature on different types could match. Two lambdas in one class have
-                    // distinct compiler names and do not match.
-                    if (act.Target == callback.Target && act.Method.ToString() == callback.Method.ToString())
+                    // The same target and the same method, so equal methods of different types
+                    // do not match. Two lambdas in one class are distinct methods and do not match.
+                    if (act.Target == callback.Target && act.Method == callback.Method)
                     {
                         found = true;
                     }
@@ -54,7 +53,7 @@ namespace CoreResources.MVVM
             {
                 for (int i = 0; i < actions[token].Count; ++i)
                 {
-                    if (actions[token][i].Target == callback.Target && actions[token][i].Method.ToString() == callback.Method.ToString())
+                    if (actions[token][i].Target == callback.Target && actions[token][i].Method == callback.Method)
                     {
                         // Registration blocks duplicates, so at most one entry can match and
                         // stopping at the first is enough.
