@@ -11,6 +11,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using DeviceUpdaterLibrary.Models;
 using Newtonsoft.Json;
@@ -44,6 +45,11 @@ namespace Stubs
         /// The keys the service accepts; any other key is refused.
         /// </summary>
         public HashSet<string> Keys { get; } = new HashSet<string>();
+
+        /// <summary>
+        /// While reset, requests wait for their answer.
+        /// </summary>
+        public ManualResetEventSlim Answering { get; } = new ManualResetEventSlim(true);
 
         public string CurrentVersion { get; set; }
         public string DownloadLink { get; set; }
@@ -108,6 +114,7 @@ namespace Stubs
                 {
                     return;
                 }
+                Answering.Wait();
                 try
                 {
                     Answer(context.Request, context.Response);

@@ -187,8 +187,10 @@ namespace DeviceUpdater.Tests
             var installer = new DeviceDriverInstallerService(server.Url + "deviceDriver.php", "KEY", "20DB", "0012");
             Assert.False(installer.DriverIsInstalled);
 
+            server.Answering.Reset();
             var installing = installer.InstallDriverAsync();
             Assert.Equal(DeviceDriverInstallError.IsInstalling, (await installer.InstallDriverAsync()).DriverInstallError);
+            server.Answering.Set();
             var result = await installing;
 
             Assert.True(result.Success, result.DriverInstallError.ToString());
