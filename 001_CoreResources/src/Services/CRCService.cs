@@ -41,7 +41,7 @@ namespace CoreResources.Services
             }
             // The final inversion undoes the all-ones preset, so an empty array returns 0.
             crc = ~crc;
-            return crc & (UInt32)0xFFFFFFFF;
+            return crc & 0xFFFFFFFF;
         }
 
         /// <summary>

@@ -17,8 +17,7 @@ namespace CoreResources.Services
 			{
 				// Under UAC a non-elevated process of an administrator account reports false here,
 				// because its token is filtered.
-				bool isAdmin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
-				return isAdmin;
+				return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
 			}
 			catch (Exception)
 			{

@@ -38,9 +38,7 @@ namespace CoreResources.Services
         /// <param name="path">ścieżka do pliku xml</param>
         public static void DeserializeFromXml<T>(out T obj, string path)
         {
-            XmlSerializer ser;
-
-            ser = new XmlSerializer(typeof(T));
+            var ser = new XmlSerializer(typeof(T));
 
             // Throws if the file is missing, and throws if its root element does not match the
             // type's default root name.
