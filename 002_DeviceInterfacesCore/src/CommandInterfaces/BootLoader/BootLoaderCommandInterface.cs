@@ -19,9 +19,9 @@ namespace DeviceInterfaces.Core.CommandInterfaces.BootLoader
 
         private readonly ICommunicationInterface communicationInterface;
 
-        private CancellationTokenSource cancelationTokenSource;
+        private CancellationTokenSource cancellationTokenSource;
 
-        private CancellationToken cancelationToken;
+        private CancellationToken cancellationToken;
 
         private Task handleRequestQueueTask;
 
@@ -46,11 +46,11 @@ namespace DeviceInterfaces.Core.CommandInterfaces.BootLoader
 
             this.requestTimeout = requestTimeout;
 
-            cancelationTokenSource = new CancellationTokenSource();
-            cancelationToken = cancelationTokenSource.Token;
+            cancellationTokenSource = new CancellationTokenSource();
+            cancellationToken = cancellationTokenSource.Token;
 
             // The loop starts at once and runs until Dispose cancels the token.
-            handleRequestQueueTask = Task.Run(() => HandleRequestQueueAsync(cancelationToken), cancelationToken);
+            handleRequestQueueTask = Task.Run(() => HandleRequestQueueAsync(cancellationToken), cancellationToken);
         }
 
         public void Dispose()
@@ -69,7 +69,7 @@ namespace DeviceInterfaces.Core.CommandInterfaces.BootLoader
                 communicationInterface.DataReceived -= CommunicationInterface_DataReceived;
                 // Cancel must come before Set so the woken loop sees cancellation and aborts the
                 // queued requests instead of waiting again.
-                cancelationTokenSource.Cancel();
+                cancellationTokenSource.Cancel();
                 waitHandle.Set();
                 isDisposed = true;
             }
@@ -103,7 +103,7 @@ namespace DeviceInterfaces.Core.CommandInterfaces.BootLoader
         /// Takes one request per wake-up; the event is reset only once the queue is empty, so every
         /// queued request is taken in turn.
         /// </summary>
-        private async void HandleRequestQueueAsync(CancellationToken cancelationToken)
+        private async void HandleRequestQueueAsync(CancellationToken cancellationToken)
         {
             while (true)
             {
@@ -112,10 +112,10 @@ namespace DeviceInterfaces.Core.CommandInterfaces.BootLoader
                 {
                     // Cancel can resume this loop on the thread that is still inside Dispose,
                     // before Dispose sets the event, so a cancelled loop must not wait again.
-                    cancelationToken.ThrowIfCancellationRequested();
+                    cancellationToken.ThrowIfCancellationRequested();
                     waitHandle.WaitOne();
 
-                    cancelationToken.ThrowIfCancellationRequested();
+                    cancellationToken.ThrowIfCancellationRequested();
 
                     lock (requestQueue)
                     {
@@ -156,7 +156,7 @@ namespace DeviceInterfaces.Core.CommandInterfaces.BootLoader
                         // OperationCanceledException and the request is aborted.
                         var task = await Task.WhenAny(
                             currentRequest.Handled,
-                            Task.Delay(requestTimeout, cancelationToken)).ConfigureAwait(false);
+                            Task.Delay(requestTimeout, cancellationToken)).ConfigureAwait(false);
 
                         if (task != currentRequest.Handled)
                         {
