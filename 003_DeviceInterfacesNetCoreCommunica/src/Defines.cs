@@ -1,5 +1,3 @@
-using System.IO.Ports;
-
 namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
 {
     /// <summary>

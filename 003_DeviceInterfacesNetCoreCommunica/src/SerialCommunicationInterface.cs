@@ -29,9 +29,9 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
         private SerialPort serialPort;
 
         // Keep track of serial port tasks and their state
-        private Task<DeviceInterfaces.Core.CommunicationInterfaces.OpenOperationResult> openPortTask;
+        private Task<OpenOperationResult> openPortTask;
         private CancellationTokenSource openPortCancellationTokenSource;
-        private TaskCompletionSource<DeviceInterfaces.Core.CommunicationInterfaces.CloseOperationResult> closePortTaskCompletionSource;
+        private TaskCompletionSource<CloseOperationResult> closePortTaskCompletionSource;
         private bool isOpen;
         private bool isBusy;
         private bool isFaulted;
@@ -186,7 +186,7 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
 
                 return ports.Select(p => {
                     string name = p.GetPropertyValue("DeviceID").ToString();
-                    int availibility = Convert.ToInt32(p.GetPropertyValue("Availability"), System.Globalization.CultureInfo.DefaultThreadCurrentCulture);
+                    int availability = Convert.ToInt32(p.GetPropertyValue("Availability"), System.Globalization.CultureInfo.DefaultThreadCurrentCulture);
                     string deviceVid = p.GetPropertyValue("PNPDeviceID").ToString();
                     string description = p.GetPropertyValue("Caption").ToString();
                     string localPid = null;
@@ -203,8 +203,7 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
                         localPid = pidMatch.Groups[1].Value;
                     }
 
-                    ComPort comPort = new ComPort(name, deviceVid, localPid, description, availibility);
-                    return comPort;
+                    return new ComPort(name, deviceVid, localPid, description, availability);
                 }).Where(o =>
                 {
                     if (vid != null && string.Compare(vid, o.Vid, StringComparison.InvariantCultureIgnoreCase) != 0) return false;
@@ -226,7 +225,7 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
 
                 return ports.Select(p => {
                     string name = p.GetPropertyValue("DeviceID").ToString();
-                    int availibility = Convert.ToInt32(p.GetPropertyValue("Availability"), System.Globalization.CultureInfo.DefaultThreadCurrentCulture);
+                    int availability = Convert.ToInt32(p.GetPropertyValue("Availability"), System.Globalization.CultureInfo.DefaultThreadCurrentCulture);
                     string deviceVid = p.GetPropertyValue("PNPDeviceID").ToString();
                     string description = p.GetPropertyValue("Caption").ToString();
                     string localPid = null;
@@ -243,8 +242,7 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
                         localPid = pidMatch.Groups[1].Value;
                     }
 
-                    ComPort comPort = new ComPort(name, deviceVid, localPid, description, availibility);
-                    return comPort;
+                    return new ComPort(name, deviceVid, localPid, description, availability);
                 }).Where(o =>
                 {
                     if (vidPidPairs == null) return true;
@@ -317,9 +315,9 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
                 // Do nothing if port is already open
                 if (serialPort != null)
                 {
-                    TaskCompletionSource<OpenOperationResult> trs = new TaskCompletionSource<OpenOperationResult>();
-                    trs.SetResult(new OpenOperationResult(closePortTaskCompletionSource == null, null));
-                    return trs.Task;
+                    TaskCompletionSource<OpenOperationResult> tcs = new TaskCompletionSource<OpenOperationResult>();
+                    tcs.SetResult(new OpenOperationResult(closePortTaskCompletionSource == null, null));
+                    return tcs.Task;
                 }
 
                 // Open the port
@@ -422,14 +420,14 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
             {
                 try
                 {
-                    int onlineCount =
+                    int bytesRead =
                         await serialPort.BaseStream.ReadAsync(buffer, 0, readBufferLength).ConfigureAwait(false);
-                    if (onlineCount == 0)
+                    if (bytesRead == 0)
                     {
                         continue;
                     }
-                    var b = new byte[onlineCount];
-                    Array.Copy(buffer, b, onlineCount);
+                    var b = new byte[bytesRead];
+                    Array.Copy(buffer, b, bytesRead);
 
                     DataReceived?.Invoke(this, new DeviceInterfaces.Core.CommunicationInterfaces.DataReceivedEventArgs(b));
                 }
@@ -540,12 +538,12 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
                 {
                     try
                     {
-                        OpenOperationResult openPortResul = OpenPort(serialPort);
+                        OpenOperationResult openResult = OpenPort(serialPort);
                         await Task.Delay(Defines.WaitTimeAfterOpen).ConfigureAwait(false);
                         if (!serialPort.IsOpen)
                         {
                             ClosePort(serialPort); //clean up. port didn't actually open
-                            return new OpenOperationResult(false, openPortResul.Exception);
+                            return new OpenOperationResult(false, openResult.Exception);
                         }
 
                         return new OpenOperationResult(true, null);
