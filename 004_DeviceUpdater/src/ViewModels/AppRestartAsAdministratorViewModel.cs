@@ -23,7 +23,7 @@ namespace DeviceUpdater.ViewModels
                     {
                         // The restart request is only broadcast through the mediator; the window
                         // closes whether anyone handles it or not.
-                        Mediator.NotifyColleagues("RequestRestartAsAdministratorMediatorMessage", null);
+                        Mediator.NotifyColleagues(DeviceManagementViewModel.RequestRestartAsAdministratorMediatorMessage, null);
                         (o as Window)?.Close();
                     });
                 }

@@ -290,7 +290,7 @@ namespace DeviceUpdater.ViewModels
             FirmwareVersion = "0.00FV";
             FirmwareBuild = "0.00FB";
             ReaderTypeCode = 0xA1;
-            ReaderType = (Defines.RfidReaderType)0xA1;
+            ReaderType = Defines.RfidReaderType._ST25R3916;
             KeyboardLanguage = StringResources.LanguageUnknown;
 
             UpdaterService = new DesignTimeRfidReaderUpdaterService
@@ -567,7 +567,7 @@ namespace DeviceUpdater.ViewModels
                             // reader type is forced to a fixed code and the OEM to Galnerel in
                             // order to pick a firmware catalogue. The updater factory later
                             // receives this same reader type.
-                            ReaderType = (Defines.RfidReaderType)0xFE;
+                            ReaderType = Defines.RfidReaderType.SmdHfModule2;
                             FirmwareManagementService = globalFirmwareManagementService.GetFirmwareManagementService(ReaderType, Defines.Oem.Galnerel);
                             UpdateState = RfidReaderUpdateState.SelectFirmware;
                             // BootLoaderMode is checked by UpdateReaderAsync, which then passes

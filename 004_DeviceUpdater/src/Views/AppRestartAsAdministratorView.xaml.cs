@@ -30,10 +30,9 @@ namespace DeviceUpdater.Views
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            // This string must equal
-            // DeviceManagementViewModel.RequestRestartAsAdministratorMediatorMessage. That handler
-            // restarts the app only while no device is updating.
-            Mediator.NotifyColleagues("RequestRestartAsAdministratorMediatorMessage", null);
+            // The DeviceManagementViewModel's handler restarts the app only while no device is
+            // updating.
+            Mediator.NotifyColleagues(ViewModels.DeviceManagementViewModel.RequestRestartAsAdministratorMediatorMessage, null);
         }
 
         #endregion
