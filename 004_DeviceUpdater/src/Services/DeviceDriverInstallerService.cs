@@ -21,7 +21,7 @@ namespace DeviceUpdater.Services
         private readonly string fullRequestUrl;
         private readonly string webServiceAuthentication;
         private readonly string vendorId;
-        private readonly string productID;
+        private readonly string productId;
         private readonly string deviceId;
 
         private bool driverIsInstalled;
@@ -59,16 +59,16 @@ namespace DeviceUpdater.Services
 
         #region Constructors
 
-        public DeviceDriverInstallerService(string requestUrl, string webServiceAuthentication, string vendorId, string productID)
+        public DeviceDriverInstallerService(string requestUrl, string webServiceAuthentication, string vendorId, string productId)
         {
             this.requestUrl = requestUrl ?? throw new ArgumentNullException(nameof(requestUrl));
             this.webServiceAuthentication = webServiceAuthentication ?? throw new ArgumentNullException(nameof(webServiceAuthentication));
             this.vendorId = vendorId ?? throw new ArgumentNullException(nameof(vendorId));
-            this.productID = productID ?? throw new ArgumentNullException(nameof(productID));
+            this.productId = productId ?? throw new ArgumentNullException(nameof(productId));
             
-            fullRequestUrl = $"{requestUrl}?auth={webServiceAuthentication}&vid={vendorId}&pid={productID}";
+            fullRequestUrl = $"{requestUrl}?auth={webServiceAuthentication}&vid={vendorId}&pid={productId}";
 
-            deviceId = $"USB\\VID_{vendorId}&PID_{productID}";
+            deviceId = $"USB\\VID_{vendorId}&PID_{productId}";
 
             SearchForDeviceDriver();
         }
@@ -115,8 +115,7 @@ namespace DeviceUpdater.Services
 
                     try
                     {
-                        string result = await webClient.DownloadStringTaskAsync(fullRequestUrl);
-                        jsonResponse = result;
+                        jsonResponse = await webClient.DownloadStringTaskAsync(fullRequestUrl);
                     }
                     catch (Exception)
                     {

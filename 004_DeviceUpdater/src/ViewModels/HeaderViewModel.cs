@@ -28,10 +28,10 @@ namespace DeviceUpdater.ViewModels
       try
       {
         // If the folder cannot be listed, Logos stays empty and the constructor does not throw.
-        var dI =
+        var directoryInfo =
           new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
 
-        var fileCandidates = dI.GetFiles()
+        var fileCandidates = directoryInfo.GetFiles()
           .Where(o => !string.IsNullOrEmpty(o.Name) &&
                        o.Name
                         .StartsWith("_logo", StringComparison.InvariantCultureIgnoreCase) &&

@@ -100,7 +100,7 @@ namespace DeviceUpdater.ViewModels
                 //Unsubscribe from events
                 if (deviceDriverInstallerService != null)
                 {
-                    deviceDriverInstallerService.PropertyChanged -= DeviceDriverUpdateService_PropertyChanged;
+                    deviceDriverInstallerService.PropertyChanged -= DeviceDriverInstallerService_PropertyChanged;
                 }
             }      
         }
@@ -169,7 +169,7 @@ namespace DeviceUpdater.ViewModels
 
                 if (deviceDriverInstallerService != null)
                 {
-                    deviceDriverInstallerService.PropertyChanged += DeviceDriverUpdateService_PropertyChanged;
+                    deviceDriverInstallerService.PropertyChanged += DeviceDriverInstallerService_PropertyChanged;
                 }
 
                 RefreshUpdateState();
@@ -442,7 +442,7 @@ namespace DeviceUpdater.ViewModels
                                 {
                                     LogService.Instance.AddMessage(StringResources.SwitchToCdcFailed, SerialNumber);
 
-                                    LogService.Instance.AddMessage(StringResources.TryUnlocCdc, SerialNumber);
+                                    LogService.Instance.AddMessage(StringResources.TryUnlockCdc, SerialNumber);
                                     // uint.Parse throws if the serial is not a decimal number that
                                     // fits in 32 bits; the finally block still clears IsUpdating.
                                     if (HidReaderInterface.UnlockCDC(uint.Parse(SerialNumber)))
@@ -600,7 +600,7 @@ namespace DeviceUpdater.ViewModels
             }
         }
 
-        private void DeviceDriverUpdateService_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void DeviceDriverInstallerService_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             RefreshUpdateState();
         }
@@ -621,7 +621,7 @@ namespace DeviceUpdater.ViewModels
             {
                 LogService.Instance.AddMessage(StringResources.SwitchToCdcFailed, SerialNumber);
 
-                LogService.Instance.AddMessage(StringResources.TryUnlocCdc, SerialNumber);
+                LogService.Instance.AddMessage(StringResources.TryUnlockCdc, SerialNumber);
                 if (HidReaderInterface.UnlockCDC(uint.Parse(SerialNumber)))
                 {
                     LogService.Instance.AddMessage(StringResources.UnlockCdcSuccessful, SerialNumber);

@@ -665,9 +665,9 @@ namespace DeviceUpdater.Resources.Localization {
             }
         }
         
-        public static string TryUnlocCdc {
+        public static string TryUnlockCdc {
             get {
-                return ResourceManager.GetString("TryUnlocCdc", resourceCulture);
+                return ResourceManager.GetString("TryUnlockCdc", resourceCulture);
             }
         }
         
