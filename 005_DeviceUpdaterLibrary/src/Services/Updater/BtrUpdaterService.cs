@@ -24,8 +24,8 @@ namespace DeviceUpdaterLibrary.Services.Updater
         private bool isUpdating;
         private RfidReaderUpdaterState updaterState;
         private readonly RfidReaderInterface rfidReaderInterface;
-        private readonly int processTimeout = 30000;
-        private readonly uint rebootTimeout = 1000;
+        private readonly int processTimeout = Defines.DEFAULT_PROCESS_TIMEOUT_MS;
+        private readonly uint rebootTimeout = Defines.DEFAULT_REBOOT_TIMEOUT_MS;
 
         /// <summary>
         /// Initializes the device updater service.
@@ -33,7 +33,7 @@ namespace DeviceUpdaterLibrary.Services.Updater
         /// <param name="rfidReaderInterface">The RFID reader interface. Must not be null.</param>
         /// <param name="processTimeout">Max time in ms to wait for the updater to complete.</param>
         /// <param name="rebootTimeout">Time in ms to wait before triggering the reboot.</param>
-        public BtrUpdaterService(RfidReaderInterface rfidReaderInterface, int processTimeout = 30000, uint rebootTimeout = 1000)
+        public BtrUpdaterService(RfidReaderInterface rfidReaderInterface, int processTimeout = Defines.DEFAULT_PROCESS_TIMEOUT_MS, uint rebootTimeout = Defines.DEFAULT_REBOOT_TIMEOUT_MS)
         {
             if (rfidReaderInterface == null)
                 throw new ArgumentNullException(nameof(rfidReaderInterface));
@@ -141,8 +141,8 @@ namespace DeviceUpdaterLibrary.Services.Updater
 
                 UpdaterState = RfidReaderUpdaterState.Updating;
 
-                var output = (string)null;
-                var errorOutput = (string)null;
+                string output = null;
+                string errorOutput = null;
                 var errorCode = IOService.ExecuteCommandErrorCodes.None;
 
                 var updaterPath = Path.Combine(extractFolderPath, "update.bat");

@@ -19,8 +19,8 @@ namespace DeviceUpdaterLibrary.Services.Updater
         private RfidReaderUpdaterState updaterState;
         private double updateProgress;
         private readonly RfidReaderInterface rfidReaderInterface;
-        private readonly int processTimeout = 30000;
-        private readonly uint rebootTimeout = 1000;
+        private readonly int processTimeout = Defines.DEFAULT_PROCESS_TIMEOUT_MS;
+        private readonly uint rebootTimeout = Defines.DEFAULT_REBOOT_TIMEOUT_MS;
 
         /// <summary>
         /// Initializes the device updater service.
@@ -28,7 +28,7 @@ namespace DeviceUpdaterLibrary.Services.Updater
         /// <param name="rfidReaderInterface">The RFID reader interface. Must not be null.</param>
         /// <param name="processTimeout">Max time in ms to wait for the updater to complete.</param>
         /// <param name="rebootTimeout">Time in ms to wait before triggering the reboot.</param>
-        public ReaderUpdaterService(RfidReaderInterface rfidReaderInterface, int processTimeout = 30000, uint rebootTimeout = 1000)
+        public ReaderUpdaterService(RfidReaderInterface rfidReaderInterface, int processTimeout = Defines.DEFAULT_PROCESS_TIMEOUT_MS, uint rebootTimeout = Defines.DEFAULT_REBOOT_TIMEOUT_MS)
         {
             if (rfidReaderInterface == null)
                 throw new ArgumentNullException(nameof(rfidReaderInterface));
@@ -112,7 +112,7 @@ namespace DeviceUpdaterLibrary.Services.Updater
 
                     if (getRegisterResultTask.Result.RegisterValue == 0)
                     {
-                        if (!rfidReaderInterface.HandleATRequestAsync(new SetConfigurationRegisterRequest(210, 14, "dontincludeitintag2image"), out var setRegisterResultTask) ||
+                        if (!rfidReaderInterface.HandleATRequestAsync(new SetConfigurationRegisterRequest(210, 14, Defines.REGISTER_PASSWORD), out var setRegisterResultTask) ||
                             !(await setRegisterResultTask).Success)
                         {
                             return new UpdateFirmwareResult(false, Defines.UpdaterError.SetRegisterFailed);

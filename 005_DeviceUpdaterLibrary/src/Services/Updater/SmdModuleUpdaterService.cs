@@ -26,10 +26,10 @@ namespace DeviceUpdaterLibrary.Services.Updater
         /// <summary>
         /// Defaults only; the constructor always overwrites both timeouts with its arguments.
         /// </summary>
-        private readonly int processTimeout = 30 * 1000; // 30 seconds
-        private readonly uint rebootTimeout = 1000; //1000 ms
+        private readonly int processTimeout = Defines.DEFAULT_PROCESS_TIMEOUT_MS;
+        private readonly uint rebootTimeout = Defines.DEFAULT_REBOOT_TIMEOUT_MS;
 
-        public SmdModuleUpdaterService(RfidReaderInterface rfidReaderInterface, int processTimeout = 30 * 1000, uint rebootTimeout = 1000)
+        public SmdModuleUpdaterService(RfidReaderInterface rfidReaderInterface, int processTimeout = Defines.DEFAULT_PROCESS_TIMEOUT_MS, uint rebootTimeout = Defines.DEFAULT_REBOOT_TIMEOUT_MS)
         {
             this.rfidReaderInterface = rfidReaderInterface ?? throw new ArgumentNullException("rfidReaderInterface");
             this.processTimeout = processTimeout;
@@ -87,7 +87,7 @@ namespace DeviceUpdaterLibrary.Services.Updater
             {
                 UpdaterState = RfidReaderUpdaterState.ExtractingFiles;
                 // The 10 is passed through as the attempt count for creating the temporary folder.
-                if (!IOService.GetTemporaryDirectory(out extractFolderPath, out string logMessage, 10))
+                if (!IOService.GetTemporaryDirectory(out extractFolderPath, out string logMessage, Defines.CREATE_TEMP_FOLDER_RETRIES))
                 {
                     return new UpdateFirmwareResult(false, Defines.UpdaterError.FolderNotCreated, true, logMessage);
                 }
@@ -113,7 +113,7 @@ namespace DeviceUpdaterLibrary.Services.Updater
 
                     if (getRegisterTask.Result.RegisterValue == 0)
                     {
-                        if (!rfidReaderInterface.HandleATRequestAsync(new SetConfigurationRegisterRequest(210, 14, "dontincludeitintag2image"), out Task<SetConfigurationRegisterRequestResult> setRegisterTask) || !(await setRegisterTask).Success)
+                        if (!rfidReaderInterface.HandleATRequestAsync(new SetConfigurationRegisterRequest(210, 14, Defines.REGISTER_PASSWORD), out Task<SetConfigurationRegisterRequestResult> setRegisterTask) || !(await setRegisterTask).Success)
                         {
                             return new UpdateFirmwareResult(false, Defines.UpdaterError.SetRegisterFailed, true);
                         }
