@@ -94,10 +94,10 @@ namespace DeviceUpdaterLibrary.Models
             {
                 return false;
             }
-            bool fileExits = File.Exists(localFilePath);
-            bool hashIsValid = fileExits && IOService.GetMD5Hash(localFilePath, out string calculatedHash) && calculatedHash.Equals(fileHash);
+            bool fileExists = File.Exists(localFilePath);
+            bool hashIsValid = fileExists && IOService.GetMD5Hash(localFilePath, out string calculatedHash) && calculatedHash.Equals(fileHash);
 
-            if (fileExits && !hashIsValid)
+            if (fileExists && !hashIsValid)
             {
                 try
                 {

@@ -3,7 +3,6 @@ using DeviceUpdaterLibrary.Interfaces;
 using System;
 using System.Collections.Specialized;
 using System.Net;
-using System.Text;
 
 namespace DeviceUpdaterLibrary.Services
 {
@@ -41,8 +40,7 @@ namespace DeviceUpdaterLibrary.Services
                         { "ErrorMessage", string.IsNullOrEmpty(errorMsg) ? "-" : errorMsg }
                     };
 
-                    byte[] responsebytes = webClient.UploadValues(reportUrl, "POST", nameValuePairs);
-                    string responsebody = Encoding.UTF8.GetString(responsebytes);
+                    webClient.UploadValues(reportUrl, "POST", nameValuePairs);
                     return true;
                 }
                 catch (Exception)

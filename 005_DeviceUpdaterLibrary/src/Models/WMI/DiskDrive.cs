@@ -98,19 +98,19 @@ namespace DeviceUpdaterLibrary.Models.WMI
         /// </summary>
         public static bool GetAssociatedDrive(List<DiskDrive> driveList, string serialNumber, out DiskDrive drive)
         {
-            foreach (var _drive in driveList)
+            foreach (var candidate in driveList)
             {
-                if (IsAssociatedDrive(_drive, serialNumber))
+                if (IsAssociatedDrive(candidate, serialNumber))
                 {
-                    drive = _drive;
+                    drive = candidate;
                     return true;
                 }
             }
-            foreach (var _drive in driveList)
+            foreach (var candidate in driveList)
             {
-                if (IsAssociatedDriveUsingPNPDeviceID(_drive, serialNumber))
+                if (IsAssociatedDriveUsingPNPDeviceID(candidate, serialNumber))
                 {
-                    drive = _drive;
+                    drive = candidate;
                     return true;
                 }
             }

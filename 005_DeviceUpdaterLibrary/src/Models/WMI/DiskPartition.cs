@@ -21,7 +21,7 @@ namespace DeviceUpdaterLibrary.Models.WMI
                     string deviceId = partition["DeviceID"]?.ToString();
                     // A partition without a DeviceID gets no logical drives, since the association
                     // query needs the ID.
-                    List<LogicalDrive> driveList = deviceId != null ? LogicalDrive.GetLogicalDriveFromPartition(partition["DeviceID"].ToString()) : new List<LogicalDrive>();
+                    List<LogicalDrive> driveList = deviceId != null ? LogicalDrive.GetLogicalDriveFromPartition(deviceId) : new List<LogicalDrive>();
                     diskPartitionList.Add(new DiskPartition
                     {
                         DeviceID = deviceId,
