@@ -38,10 +38,10 @@ namespace NetFramework.HidReader
 
         public byte GetConfigRegister(byte num)
         {
-            SafeFileHandle SafeHandle;
+            SafeFileHandle handle;
             // Access 0 opens the device without read or write rights. That is enough for feature
             // reports and still lets another process hold the device open.
-            SafeHandle = CreateFile(devicePath, 0, (int)(System.IO.FileShare.ReadWrite), IntPtr.Zero, OPEN_EXISTING, 0, 0);
+            handle = CreateFile(devicePath, 0, (int)(System.IO.FileShare.ReadWrite), IntPtr.Zero, OPEN_EXISTING, 0, 0);
 
             // Every request is a 9-byte feature report. Byte 0 is the report ID, always 0, and
             // byte 1 is the command code. The reply is read back into the same buffer, so byte 0
@@ -50,30 +50,29 @@ namespace NetFramework.HidReader
             buffer[0] = 0x00;
             buffer[1] = 0x02;
             buffer[2] = num;
-            HidD_SetFeature(SafeHandle, buffer, buffer.Length);
+            HidD_SetFeature(handle, buffer, buffer.Length);
 
             buffer[0] = 0x00;
-            HidD_GetFeature(SafeHandle, buffer, buffer.Length);
+            HidD_GetFeature(handle, buffer, buffer.Length);
 
-            SafeHandle.Close();
+            handle.Close();
             // Byte 1 of the reply holds the register value.
             return buffer[1];
         }
 
         public string GetSerial()
         {
-            SafeFileHandle SafeHandle;
-            SafeHandle = CreateFile(devicePath, 0, (int)(System.IO.FileShare.ReadWrite), IntPtr.Zero, OPEN_EXISTING, 0, 0);
+            SafeFileHandle handle = CreateFile(devicePath, 0, (int)(System.IO.FileShare.ReadWrite), IntPtr.Zero, OPEN_EXISTING, 0, 0);
 
             byte[] buffer = new byte[9];
             buffer[0] = 0x00;
             buffer[1] = 0x07;
-            bool success = HidD_SetFeature(SafeHandle, buffer, buffer.Length);
+            bool success = HidD_SetFeature(handle, buffer, buffer.Length);
 
             buffer[0] = 0x00;
-            success &= HidD_GetFeature(SafeHandle, buffer, buffer.Length);
+            success &= HidD_GetFeature(handle, buffer, buffer.Length);
                 
-            SafeHandle.Close();
+            handle.Close();
             // A failed request gives "00000000", the serial of a reader that has none yet.
             if (!success)
             {
@@ -86,47 +85,43 @@ namespace NetFramework.HidReader
 
         public string GetFWVersion()
         {
-            SafeFileHandle SafeHandle;
-            SafeHandle = CreateFile(devicePath, 0, (int)(System.IO.FileShare.ReadWrite), IntPtr.Zero, OPEN_EXISTING, 0, 0);
+            SafeFileHandle handle = CreateFile(devicePath, 0, (int)(System.IO.FileShare.ReadWrite), IntPtr.Zero, OPEN_EXISTING, 0, 0);
 
             byte[] buffer = new byte[9];
             buffer[0] = 0x00;
             // This uses the same command 0x07 as GetSerial, so one reply carries both the serial
             // and the version.
             buffer[1] = 0x07;
-            HidD_SetFeature(SafeHandle, buffer, buffer.Length);
+            HidD_SetFeature(handle, buffer, buffer.Length);
 
             buffer[0] = 0x00;
-            HidD_GetFeature(SafeHandle, buffer, buffer.Length);
-            SafeHandle.Close();
+            HidD_GetFeature(handle, buffer, buffer.Length);
+            handle.Close();
             // Byte 6 is the major part and byte 5 the minor part, padded to two digits. Major 2
             // and minor 5 give "2.05".
             return (buffer[6] + "." + buffer[5].ToString("D2"));
         }
         public bool SetConfigRegister(byte num, byte value)
         {
-            SafeFileHandle SafeHandle;
-            SafeHandle = CreateFile(devicePath, 0, (int)(System.IO.FileShare.ReadWrite), IntPtr.Zero, OPEN_EXISTING, 0, 0);
+            SafeFileHandle handle = CreateFile(devicePath, 0, (int)(System.IO.FileShare.ReadWrite), IntPtr.Zero, OPEN_EXISTING, 0, 0);
 
             byte[] buffer = new byte[9];
             buffer[0] = 0x00;
             buffer[1] = 0x01;
             buffer[2] = num;
             buffer[3] = value;
-            HidD_SetFeature(SafeHandle, buffer, buffer.Length);
+            HidD_SetFeature(handle, buffer, buffer.Length);
 
             buffer[0] = 0x00;
-            HidD_GetFeature(SafeHandle, buffer, buffer.Length);
+            HidD_GetFeature(handle, buffer, buffer.Length);
 
-            SafeHandle.Close();
+            handle.Close();
             // The device signals success with 0 in byte 1 of the reply.
             return buffer[1] == 0; //buffer[1] = 0x00 if command was succesfull
         }
         public bool ResetDevice()
         {
-            SafeFileHandle SafeHandle;
-
-            SafeHandle = CreateFile(devicePath, 0, (int)(System.IO.FileShare.ReadWrite), IntPtr.Zero, OPEN_EXISTING, 0, 0);
+            SafeFileHandle handle = CreateFile(devicePath, 0, (int)(System.IO.FileShare.ReadWrite), IntPtr.Zero, OPEN_EXISTING, 0, 0);
 
             byte[] buffer = new byte[9];
             buffer[0] = 0x00;
@@ -137,12 +132,12 @@ namespace NetFramework.HidReader
             buffer[3] = 0x00;
             buffer[4] = 0x00;
             buffer[5] = 0x00;
-            bool success = HidD_SetFeature(SafeHandle, buffer, buffer.Length);
+            bool success = HidD_SetFeature(handle, buffer, buffer.Length);
 
             buffer[0] = 0x00;
-            success &= HidD_GetFeature(SafeHandle, buffer, buffer.Length);
+            success &= HidD_GetFeature(handle, buffer, buffer.Length);
 
-            SafeHandle.Close();
+            handle.Close();
             return success && buffer[1] == 0; //buffer[1] = 0x00 if command was succesfull
         }
 
@@ -164,8 +159,7 @@ namespace NetFramework.HidReader
         //Command: Unlock CDC 0x09
         public bool UnlockCDC(uint serial)
         {
-            SafeFileHandle SafeHandle;
-            SafeHandle = CreateFile(devicePath, 0, (int)(System.IO.FileShare.ReadWrite), IntPtr.Zero, OPEN_EXISTING, 0, 0);
+            SafeFileHandle handle = CreateFile(devicePath, 0, (int)(System.IO.FileShare.ReadWrite), IntPtr.Zero, OPEN_EXISTING, 0, 0);
 
             byte[] buffer = new byte[9];
 
@@ -177,10 +171,10 @@ namespace NetFramework.HidReader
             buffer[3] = 0x00;
             buffer[4] = 0x00;
             buffer[5] = 0x00;
-            success = HidD_SetFeature(SafeHandle, buffer, buffer.Length);
+            success = HidD_SetFeature(handle, buffer, buffer.Length);
 
             buffer[0] = 0x00;
-            success &= HidD_GetFeature(SafeHandle, buffer, buffer.Length);
+            success &= HidD_GetFeature(handle, buffer, buffer.Length);
 
             // The four bytes after the command byte in the device's reply are read as a
             // little-endian value and XORed with a fixed constant to seed the response. The
@@ -204,12 +198,12 @@ namespace NetFramework.HidReader
             buffer[5] = (byte)((rand & 0xFF000000) >> 24);
 
             
-            success &= HidD_SetFeature(SafeHandle, buffer, buffer.Length);
+            success &= HidD_SetFeature(handle, buffer, buffer.Length);
 
             buffer[0] = 0x00;
-            success &= HidD_GetFeature(SafeHandle, buffer, buffer.Length);
+            success &= HidD_GetFeature(handle, buffer, buffer.Length);
 
-            SafeHandle.Close();
+            handle.Close();
             // True only when every feature call succeeded.
             return success;
         }
@@ -254,9 +248,8 @@ namespace NetFramework.HidReader
                         //Get the required size of the buffer dedicated to storing interface information.
                         SetupDiGetDeviceInterfaceDetail(DeviceInfoSet, ref DeviceInterfaceData, IntPtr.Zero, 0, ref Required, IntPtr.Zero);
 
-                        IntPtr DetailDataBuffer = IntPtr.Zero;
                         //Allocate memory for the detail data buffer.
-                        DetailDataBuffer = Marshal.AllocHGlobal(Required);
+                        IntPtr DetailDataBuffer = Marshal.AllocHGlobal(Required);
                         
                         //Write the size of the fixed part of the structure to memory pointed to by its pointer.
                         Marshal.WriteInt32(DetailDataBuffer, (IntPtr.Size == 4) ? (4 + Marshal.SystemDefaultCharSize) : 8);
