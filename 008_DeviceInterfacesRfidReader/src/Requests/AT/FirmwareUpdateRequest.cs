@@ -9,7 +9,7 @@ namespace DeviceInterfaces.RfidReader.Requests.AT
 		public FirmwareUpdateRequest(int firmwareSize) : base(new Core.CommandInterfaces.RequestResult())
 		{
 			ExpectsAnswer = false;
-			DataToSend = EncodeDataToSend("AT+flash-update!" + firmwareSize + "\r");
+			DataToSend = EncodeDataToSend("AT+flash-update!" + firmwareSize + CommandEnd);
 		}
 	}
 }

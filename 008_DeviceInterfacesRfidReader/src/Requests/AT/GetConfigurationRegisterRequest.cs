@@ -15,7 +15,7 @@ namespace DeviceInterfaces.RfidReader.Requests.AT
 		public GetConfigurationRegisterRequest(byte registerIndex) : base(new GetConfigurationRegisterRequestResult(registerIndex))
 		{
 			ExpectsData = true;
-			DataToSend = EncodeDataToSend(string.Format(CultureInfo.InvariantCulture, "AT+Config,{0:d}?{1}", registerIndex, "\r"));
+			DataToSend = EncodeDataToSend(string.Format(CultureInfo.InvariantCulture, "AT+Config,{0:d}?{1}", registerIndex, CommandEnd));
 		}
 
 		protected override void ParseLine(string line)

@@ -10,7 +10,7 @@ namespace DeviceInterfaces.RfidReader.Requests.AT
 	/// </summary>
 	public class GetScanModeRequest : ATRequest<GetScanModeRequestResult>
 	{
-		private readonly Regex nameRegex = new Regex(@"^\+?SCAN=", RegexOptions.Compiled);
+		private readonly Regex scanModeRegex = new Regex(@"^\+?SCAN=", RegexOptions.Compiled);
 
 		public GetScanModeRequest() : base(new GetScanModeRequestResult())
 		{
@@ -33,7 +33,7 @@ namespace DeviceInterfaces.RfidReader.Requests.AT
 					return;
 				}
 
-				Match match = nameRegex.Match(line);
+				Match match = scanModeRegex.Match(line);
 				if (match.Success)
 				{
 					// Flags are reset so that the latest reply replaces earlier ones; unknown

@@ -8,7 +8,7 @@ namespace DeviceInterfaces.RfidReader.Requests.AT
 		public RebootRequest(uint timeout) : base(new RebootRequestResult(timeout))
 		{
 			// The timeout value is appended as a decimal number, such as "ATZ5".
-			DataToSend = EncodeDataToSend(string.Format(CultureInfo.InvariantCulture, "ATZ{0:d}{1}", timeout, "\r"));
+			DataToSend = EncodeDataToSend(string.Format(CultureInfo.InvariantCulture, "ATZ{0:d}{1}", timeout, CommandEnd));
 		}
 	}
 }

@@ -9,7 +9,7 @@ namespace DeviceInterfaces.RfidReader.Requests.AT
 		{
 			// The register value is sent as two uppercase hex digits; a password is appended only
 			// when it is non-empty.
-			DataToSend = EncodeDataToSend(string.Format(CultureInfo.InvariantCulture, "AT+Config,{0:d}={1:X2}{2}{3}", registerIndex, registerValue, string.IsNullOrEmpty(password) ? "" : "," + password, "\r"));
+			DataToSend = EncodeDataToSend(string.Format(CultureInfo.InvariantCulture, "AT+Config,{0:d}={1:X2}{2}{3}", registerIndex, registerValue, string.IsNullOrEmpty(password) ? "" : "," + password, CommandEnd));
 		}
 	}
 }

@@ -7,7 +7,7 @@ namespace DeviceInterfaces.RfidReader.Requests.AT
 		public SetScanModeRequest(Defines.ScanModeFlags flags) : base(new SetScanModeRequestResult(flags))
 		{
 			// None sends an empty list; other values use the enum's ToString form.
-			DataToSend = EncodeDataToSend("AT+SCAN=" + (flags != Defines.ScanModeFlags.None ? flags.ToString() : "") + "\r");
+			DataToSend = EncodeDataToSend("AT+SCAN=" + (flags != Defines.ScanModeFlags.None ? flags.ToString() : "") + CommandEnd);
 		}
 	}
 }
