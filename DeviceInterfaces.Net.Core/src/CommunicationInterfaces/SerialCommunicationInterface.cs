@@ -176,41 +176,8 @@ namespace DeviceInterfaces.Net.Core.CommunicationInterfaces
 
         public static IEnumerable<ComPort> GetAvailableComPorts(string vid=null, string pid=null)
         {
-            Regex vidRegex = new Regex(@"VID_([0-9A-F]{4})");
-            Regex pidRegex = new Regex(@"PID_([0-9A-F]{4})");
-            using (var searcher = new ManagementObjectSearcher("SELECT * FROM WIN32_SerialPort"))
-            {
-                var ports = searcher.Get().Cast<ManagementBaseObject>().ToList();
-
-                searcher.Dispose();
-
-                return ports.Select(p => {
-                    string name = p.GetPropertyValue("DeviceID").ToString();
-                    int availability = Convert.ToInt32(p.GetPropertyValue("Availability"), System.Globalization.CultureInfo.DefaultThreadCurrentCulture);
-                    string deviceVid = p.GetPropertyValue("PNPDeviceID").ToString();
-                    string description = p.GetPropertyValue("Caption").ToString();
-                    string localPid = null;
-
-                    // Extract Vid and Pid
-                    var vidMatch = vidRegex.Match(deviceVid);
-                    var pidMatch = pidRegex.Match(deviceVid);
-                    if (vidMatch.Success)
-                    {
-                        deviceVid = vidMatch.Groups[1].Value;
-                    }
-                    if (pidMatch.Success)
-                    {
-                        localPid = pidMatch.Groups[1].Value;
-                    }
-
-                    return new ComPort(name, deviceVid, localPid, description, availability);
-                }).Where(o =>
-                {
-                    if (vid != null && string.Compare(vid, o.Vid, StringComparison.InvariantCultureIgnoreCase) != 0) return false;
-                    if (pid != null && string.Compare(pid, o.Pid, StringComparison.InvariantCultureIgnoreCase) != 0) return false;
-                    return true;
-                });
-            }
+            // One pair whose null parts match any value filters exactly as vid and pid do.
+            return GetAvailableComPorts(new[] { Tuple.Create(vid, pid) });
         }
 
         public static IEnumerable<ComPort> GetAvailableComPorts(IEnumerable<Tuple<string, string>> vidPidPairs)
