@@ -86,7 +86,7 @@ namespace DeviceUpdaterLibrary.Services.Updater
             try
             {
                 UpdaterState = RfidReaderUpdaterState.ExtractingFiles;
-                // The 10 is passed through as the attempt count for creating the temporary folder.
+                // The temporary folder is tried again up to CREATE_TEMP_FOLDER_RETRIES times.
                 if (!IOService.GetTemporaryDirectory(out extractFolderPath, out string logMessage, Defines.CREATE_TEMP_FOLDER_RETRIES))
                 {
                     return new UpdateFirmwareResult(false, Defines.UpdaterError.FolderNotCreated, true, logMessage);
